@@ -27,7 +27,7 @@ internal class Janela : Form {
     public bool PodeFechar = true;
     public List<Botao> Botoes = new List<Botao>();
     static readonly Rectangle Caixa = new Rectangle(225, 232, 280, 36);
-    static readonly Color Azul = Color.FromArgb(37, 99, 235), Cinza = Color.FromArgb(110, 110, 120);
+    static readonly Color Azul = Color.FromArgb(37, 99, 235), Cinza = Color.FromArgb(110, 110, 120), Escuro = Color.FromArgb(20, 20, 30);
 
     public Janela() {
         Text = "EvdaDex";
@@ -55,7 +55,7 @@ internal class Janela : Form {
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        Escrever(g, Titulo, 22, true, Color.FromArgb(20, 20, 30), new Rectangle(0, 60, 720, 50), StringAlignment.Center);
+        Escrever(g, Titulo, 22, true, Escuro, new Rectangle(0, 60, 720, 50), StringAlignment.Center);
         Escrever(g, Linha, 11, false, Cinza, new Rectangle(0, 115, 720, 30), StringAlignment.Center);
         if (Marcado != null) {
             var q = new Rectangle(Caixa.X, Caixa.Y + 8, 20, 20);
@@ -63,7 +63,7 @@ internal class Janela : Form {
                 using (var b = new SolidBrush(Azul)) g.FillRectangle(b, q);
                 using (var p = new Pen(Color.White, 2.5f)) g.DrawLines(p, new[] { new Point(q.X + 4, q.Y + 10), new Point(q.X + 8, q.Y + 15), new Point(q.X + 16, q.Y + 5) });
             } else using (var p = new Pen(Cinza, 1.5f)) g.DrawRectangle(p, q);
-            Escrever(g, TextoMarcado, 11, false, Color.FromArgb(20, 20, 30), new Rectangle(Caixa.X + 30, Caixa.Y, Caixa.Width - 30, Caixa.Height), StringAlignment.Near);
+            Escrever(g, TextoMarcado, 11, false, Escuro, new Rectangle(Caixa.X + 30, Caixa.Y, Caixa.Width - 30, Caixa.Height), StringAlignment.Near);
         }
         if (Progresso >= 0) {
             g.FillRectangle(Brushes.Gainsboro, 160, 250, 400, 10);
@@ -72,7 +72,7 @@ internal class Janela : Form {
         foreach (var bt in Botoes) {
             if (bt.Principal) using (var b = new SolidBrush(Azul)) g.FillRectangle(b, bt.Area);
             else using (var p = new Pen(Cinza)) g.DrawRectangle(p, bt.Area);
-            Escrever(g, bt.Texto, 12, bt.Principal, bt.Principal ? Color.White : Color.FromArgb(20, 20, 30), bt.Area, StringAlignment.Center);
+            Escrever(g, bt.Texto, 12, bt.Principal, bt.Principal ? Color.White : Escuro, bt.Area, StringAlignment.Center);
         }
         Escrever(g, Rodape, 9, false, Cinza, new Rectangle(0, 380, 720, 30), StringAlignment.Center);
     }
