@@ -1,7 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
@@ -77,10 +74,6 @@ internal class Instalador : Janela {
         Rodape = msg.Length > 90 ? msg.Substring(0, 90) : msg;
         NovoBotao("Tentar de novo", true, 230, 318, 260, 52, TelaInicio);
         Invalidate();
-    }
-
-    static long Tamanho(Stream s) {
-        return s.Length;
     }
 
     public static void Instalar(bool atalhoMesa, Action<float> progresso) {
