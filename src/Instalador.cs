@@ -43,7 +43,7 @@ internal class Instalador : Janela {
             string erro = null;
             // Any exception ends the install and its message goes to the error screen, where
             // TelaErro cuts it to 90 characters.
-            try { Instalador.Instalar(mesa, delegate(float p) {
+            try { Instalar(mesa, delegate(float p) {
                 NaTela(delegate() { Progresso = p; Invalidate(); });
             }); }
             catch (Exception e) { erro = e.Message; }
@@ -81,12 +81,12 @@ internal class Instalador : Janela {
         MatarApp(Pasta);
         // The pause gives killed processes time to release file handles before the folder is
         // deleted.
-        System.Threading.Thread.Sleep(400);
+        Thread.Sleep(400);
         if (Directory.Exists(Pasta)) {
             // recria do zero (update)
             for (int t = 0; ; t++) {
                 try { Directory.Delete(Pasta, true); break; }
-                catch { if (t >= 5) throw; MatarApp(Pasta); System.Threading.Thread.Sleep(800); }
+                catch { if (t >= 5) throw; MatarApp(Pasta); Thread.Sleep(800); }
             }
         }
         Directory.CreateDirectory(Pasta);
